@@ -625,9 +625,9 @@ namespace CyviNia
                                     Thread.Sleep(500);
                                 }
                             }
-                            // The total is sent in hundredths of an amp as two big-endian bytes;
-                            // 3.25 A becomes 325, giving bytes 0x01 0x45.
-                            int current = (int)(Set_Current_A * 100);
+                            // The total is sent in hundredths of an amp, rounded, as two big-endian
+                            // bytes; 3.25 A becomes 325, giving bytes 0x01 0x45.
+                            Double current = Set_Current_A * 100;
                             byte third8bit = (byte)(Convert.ToInt32(current) >> 8);
                             byte forth8bit = (byte)(Convert.ToInt32(current) & 0xFF);
                             MYbyte14[5] = third8bit;
@@ -642,7 +642,7 @@ namespace CyviNia
                                 Thread.Sleep(1000);
                             }
 
-                            if ((!Enable_State_3) && (Set_Current_A > Current_Rom[0] + Current_Rom[2]))
+                            if ((!Enable_State_3) && (Set_Current_A > Current_Rom[0] + Current_Rom[1]))
                             {
                                 Open_p(0x07);
                                 Thread.Sleep(500);

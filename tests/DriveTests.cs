@@ -41,9 +41,48 @@ public class DriveTests : IClassFixture<DriveFixture>
         return true;
     }
 
+    // Connected with the maximum current read and the request backlog drained.
+    void Ready()
+    {
+        Assert.True(WaitFor(() => drive.Get_Max_Current() != -1));
+        Thread.Sleep(1000);
+    }
+
+    // Switches the output off and lets the switching sequence end.
+    void SwitchOff()
+    {
+        Assert.True(WaitFor(drive.Close_Enable));
+        Assert.True(WaitFor(() => !drive.Get_P1_Enable() && !drive.Get_P2_Enable() && !drive.Get_P3_Enable()));
+        Thread.Sleep(600);
+    }
+
     [Fact]
     public void Finds_and_connects_to_the_drive()
     {
         Assert.True(WaitFor(drive.Get_Com_State));
+    }
+
+    [Fact]
+    public void Set_Current_steps_the_channels()
+    {
+        Ready();
+        Assert.True(drive.Open_Enable());
+        try
+        {
+            void Step(double amps, bool p2, bool p3)
+            {
+                Assert.True(WaitFor(() => drive.Set_Current(amps)));
+                Assert.True(WaitFor(() => Math.Abs(drive.Get_Current_Value() - amps) < 0.005 && drive.Get_P1_Enable()
+                    && drive.Get_P2_Enable() == p2 && drive.Get_P3_Enable() == p3),
+                    $"{amps} A: output {drive.Get_Current_Value()} A, channels 2 and 3 {drive.Get_P2_Enable()} {drive.Get_P3_Enable()}");
+            }
+            Step(2.3, false, false);
+            Step(8.5, true, true);
+            Step(4, false, false);
+        }
+        finally
+        {
+            SwitchOff();
+        }
     }
 }
