@@ -1,6 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading;
 using System.ComponentModel;
 
@@ -40,7 +41,7 @@ namespace CyviNia
         private byte[] MYbyte1 = new byte[9] { 0x50, 0x00, 0x00, 0x01, 0x00, 0x01, 0x01, 0x0D, 0x0A };
         private byte[] MYbyte31 = new byte[12] { 0x50, 0x00, 0x00, 0x81, 0x03, 0x00, 0x02, 0x01, 0x00, 0x00, 0x0D, 0x0A };
         private byte[] MYbyte14 = new byte[11] { 0x50, 0x00, 0x00, 0xA1, 0x02, 0x00, 0x00, 0x00, 0x00, 0x0D, 0x0A };
-        private Queue<byte[]> Send_Data = new Queue<byte[]>();
+        private ConcurrentQueue<byte[]> Send_Data = new ConcurrentQueue<byte[]>();
         private List<byte> Rece_Data = new List<byte>(4096);
         private Double[] Current_Rom = new Double[3] { -1, -1, -1 };
         private Double get_Current = -1;
@@ -304,7 +305,7 @@ namespace CyviNia
         {
             // Not guarded by Com_State, so it reports the last current decoded even after the link
             // drops.
-            if (get_Current != 0) { return true; }
+            if (get_Current > 0) { return true; }
             return false;
         }
 
@@ -361,9 +362,16 @@ namespace CyviNia
         /// <param name="sender"></param>
         /// <param name="e"></param>
         private void Drive_Data(object sender, SerialDataReceivedEventArgs e)
-        { int BytesToRead = Serial_Port.BytesToRead;
-                byte[] StrBytes = new byte[BytesToRead];
-                Serial_Port.Read(StrBytes, 0, BytesToRead);              
+        { int BytesToRead; byte[] StrBytes;
+                // The polling loop can close the port while this handler runs (a failed write or
+                // the silence timeout); the read then fails and the event is dropped.
+                try
+                {
+                    BytesToRead = Serial_Port.BytesToRead;
+                    StrBytes = new byte[BytesToRead];
+                    Serial_Port.Read(StrBytes, 0, BytesToRead);
+                }
+                catch { return; }
                 Rece_Data.AddRange(StrBytes);
                 // Any incoming data resets the silence counter that the polling loop uses to close
                 // the port after more than 20 cycles.
@@ -522,7 +530,7 @@ namespace CyviNia
                             {
                                 // Drive_Data is attached only after a port is accepted, so the
                                 // probe's own read here is not taken by the event handler.
-                                if ((StrBytes[0] == 0x50) & (StrBytes[71] == 0x0D) & (StrBytes[72] == 0x0A)) { Com_State = true; Serial_Port.DataReceived += new SerialDataReceivedEventHandler(Drive_Data); break; }
+                                if ((StrBytes[0] == 0x50) & (StrBytes[71] == 0x0D) & (StrBytes[72] == 0x0A)) { Rece_Time = 0; Com_State = true; Serial_Port.DataReceived += new SerialDataReceivedEventHandler(Drive_Data); break; }
                                 Serial_Port.Close();
                             }
                             else { Serial_Port.Close(); }
@@ -535,8 +543,8 @@ namespace CyviNia
                 }
                 while (Com_State)
                 {
-                    // A port closed by the silence timeout below is detected here on the next
-                    // pass, which detaches the handler and returns to port scanning.
+                    // A port closed by a failed write or the silence timeout below is detected here
+                    // on the next pass, which detaches the handler and returns to port scanning.
                     if (!Serial_Port.IsOpen)
                     {
                         Serial_Port.Close();
@@ -548,8 +556,8 @@ namespace CyviNia
                     {
                         // Commands are sent one at a time with a 200 ms gap; when the queue is
                         // empty a status request is queued, so the link is polled continuously.
-                        byte[] Send = Send_Data.Dequeue();
-                        Serial_Port.Write(Send, 0, Send.Length);
+                        Send_Data.TryDequeue(out byte[] Send);
+                        try { Serial_Port.Write(Send, 0, Send.Length); } catch { Serial_Port.Close(); }
                         Thread.Sleep(200);
                     }
                     else

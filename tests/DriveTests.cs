@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using CyviNia;
 using Xunit;
@@ -24,6 +26,8 @@ public class DriveFixture
 public class DriveTests : IClassFixture<DriveFixture>
 {
     readonly Laser_Drive_V1 drive;
+
+    [DllImport("libc")] static extern int ioctl(int fd, ulong request, int arg);
 
     public DriveTests(DriveFixture fixture)
     {
@@ -79,6 +83,7 @@ public class DriveTests : IClassFixture<DriveFixture>
         Assert.Equal(new[] { 0, 0, 16 }, drive.Get_PD_State(4));
         Assert.Equal(0, drive.Get_Temp(5));
         Assert.Equal(new[] { -1, -1, -1 }, drive.Get_PD_State(0));
+        Assert.False(new Laser_Drive_V1().Get_Laser());
     }
 
     [Fact]
@@ -143,6 +148,15 @@ public class DriveTests : IClassFixture<DriveFixture>
         }
         Assert.True(WaitFor(drive.Get_Com_State));
         Assert.Equal(25.5, drive.Get_Temp(1), 0.005);
+
+        // A hung-up line fails the next write, as an unplugged drive does: the port is dropped and
+        // the drive found again.
+        using (var line = File.OpenHandle("/dev/ttyS0", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+        {
+            Assert.Equal(0, ioctl((int)line.DangerousGetHandle(), 0x5437 /* TIOCVHANGUP */, 0));
+        }
+        Assert.True(WaitFor(() => !drive.Get_Com_State()), "the link was not dropped after the line hung up");
+        Assert.True(WaitFor(drive.Get_Com_State));
     }
 
     [Fact]
