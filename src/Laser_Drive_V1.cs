@@ -37,10 +37,10 @@ namespace CyviNia
         private int[] Temp4_State = new int[2] { -1, -1 };
         private Double[] PD = new Double[4];
         private Double[] Temp = new Double[4];
-        private byte[] MYbyte4 = new byte[9] { 0x50, 0x00, 0x00, 0x04, 0x00, 0x04, 0x04, 0x0D, 0x0A };
-        private byte[] MYbyte1 = new byte[9] { 0x50, 0x00, 0x00, 0x01, 0x00, 0x01, 0x01, 0x0D, 0x0A };
-        private byte[] MYbyte31 = new byte[12] { 0x50, 0x00, 0x00, 0x81, 0x03, 0x00, 0x02, 0x01, 0x00, 0x00, 0x0D, 0x0A };
-        private byte[] MYbyte14 = new byte[11] { 0x50, 0x00, 0x00, 0xA1, 0x02, 0x00, 0x00, 0x00, 0x00, 0x0D, 0x0A };
+        private byte[] Status_Request = new byte[9] { 0x50, 0x00, 0x00, 0x04, 0x00, 0x04, 0x04, 0x0D, 0x0A };
+        private byte[] Max_Current_Request = new byte[9] { 0x50, 0x00, 0x00, 0x01, 0x00, 0x01, 0x01, 0x0D, 0x0A };
+        private byte[] Channel_Current_Frame = new byte[12] { 0x50, 0x00, 0x00, 0x81, 0x03, 0x00, 0x02, 0x01, 0x00, 0x00, 0x0D, 0x0A };
+        private byte[] Total_Current_Frame = new byte[11] { 0x50, 0x00, 0x00, 0xA1, 0x02, 0x00, 0x00, 0x00, 0x00, 0x0D, 0x0A };
         private ConcurrentQueue<byte[]> Send_Data = new ConcurrentQueue<byte[]>();
         private List<byte> Rece_Data = new List<byte>(4096);
         private Double[] Current_Rom = new Double[3] { -1, -1, -1 };
@@ -103,11 +103,11 @@ namespace CyviNia
          if (current < 0) { return; }
             byte third8bit = (byte)(Convert.ToInt32(current) >> 8);
             byte forth8bit = (byte)(Convert.ToInt32(current) & 0xFF);
-            MYbyte31[5] = a;
-            MYbyte31[6] =third8bit;
-            MYbyte31[7] = forth8bit;
-            MYbyte31 = SendData(MYbyte31);
-            Send_Data.Enqueue(MYbyte31);
+            Channel_Current_Frame[5] = a;
+            Channel_Current_Frame[6] =third8bit;
+            Channel_Current_Frame[7] = forth8bit;
+            Channel_Current_Frame = SendData(Channel_Current_Frame);
+            Send_Data.Enqueue(Channel_Current_Frame);
         }
         /// <summary>
         /// Return the max current
@@ -521,7 +521,7 @@ namespace CyviNia
                         try
                         {
                             Serial_Port.Open();
-                            Serial_Port.Write(MYbyte4, 0, 9);
+                            Serial_Port.Write(Status_Request, 0, Status_Request.Length);
                             Thread.Sleep(150);
                             int BytesToRead = Serial_Port.BytesToRead;
                             byte[] StrBytes = new byte[BytesToRead];
@@ -562,7 +562,7 @@ namespace CyviNia
                     }
                     else
                     {
-                        Send_Data.Enqueue(MYbyte4);
+                        Send_Data.Enqueue(Status_Request);
                     }
                     Rece_Time++;
                     // Twenty cycles with no received bytes, about four seconds at the 200 ms gap,
@@ -575,7 +575,7 @@ namespace CyviNia
                     // request is queued on every cycle.
                     if (!Read_Drive)
                     {
-                        Send_Data.Enqueue(MYbyte1);
+                        Send_Data.Enqueue(Max_Current_Request);
                     }
                 }
             }
@@ -638,10 +638,10 @@ namespace CyviNia
                             Double current = Set_Current_A * 100;
                             byte third8bit = (byte)(Convert.ToInt32(current) >> 8);
                             byte forth8bit = (byte)(Convert.ToInt32(current) & 0xFF);
-                            MYbyte14[5] = third8bit;
-                            MYbyte14[6] = forth8bit;
-                            MYbyte14 = SendData(MYbyte14);
-                            Send_Data.Enqueue(MYbyte14);
+                            Total_Current_Frame[5] = third8bit;
+                            Total_Current_Frame[6] = forth8bit;
+                            Total_Current_Frame = SendData(Total_Current_Frame);
+                            Send_Data.Enqueue(Total_Current_Frame);
                             // Channels are enabled again only after the new set point is queued,
                             // once the request is above what the enabled channels can carry.
                             if (!Enable_State_2 && Set_Current_A > Current_Rom[0])
