@@ -106,7 +106,7 @@ namespace CyviNia
             Channel_Current_Frame[5] = a;
             Channel_Current_Frame[6] =third8bit;
             Channel_Current_Frame[7] = forth8bit;
-            Channel_Current_Frame = SendData(Channel_Current_Frame);
+            Channel_Current_Frame = Fill_Check_Bytes(Channel_Current_Frame);
             Send_Data.Enqueue(Channel_Current_Frame);
         }
         /// <summary>
@@ -351,7 +351,7 @@ namespace CyviNia
         { 
             byte[] Open_Power = new byte[10] {0x50,0x00,0x00,0x30,0x01,0x00,0x00,0x00,0x0D,0x0A };
             Open_Power[5] = p_data;
-            Open_Power = SendData(Open_Power);
+            Open_Power = Fill_Check_Bytes(Open_Power);
             if (Com_State) {Send_Data.Enqueue(Open_Power); }            
         }
 
@@ -389,11 +389,11 @@ namespace CyviNia
                         // not required at this point, so only length+7 bytes are consumed per
                         // frame.
                         if (Rece_Data.Count < Data_Length + 7) { break; }
-                        byte test = 0;
-                        for (int i = 1; i < Data_Length + 5; i++) { test=(byte)(test ^ (byte)Rece_Data[i]); }
+                        byte Xor = 0;
+                        for (int i = 1; i < Data_Length + 5; i++) { Xor=(byte)(Xor ^ Rece_Data[i]); }
                         // A failed XOR drops up to length+9 bytes (the whole frame with its
                         // trailer), capped at what is buffered so RemoveRange cannot throw.
-                        if (test != Rece_Data[Data_Length + 6]) { Rece_Data.RemoveRange(0, Math.Min(Data_Length + 9, Rece_Data.Count)); continue; }
+                        if (Xor != Rece_Data[Data_Length + 6]) { Rece_Data.RemoveRange(0, Math.Min(Data_Length + 9, Rece_Data.Count)); continue; }
                         // BinaryData copies everything still buffered, not just this frame, so the
                         // field offsets below are read from the start of the latest good frame; a
                         // later good frame in the same read replaces it.
@@ -480,7 +480,7 @@ namespace CyviNia
         /// </summary>
         /// <param name="ByteSend"></param>
         /// <returns></returns>
-        private byte[] SendData(byte[] ByteSend)
+        private byte[] Fill_Check_Bytes(byte[] ByteSend)
         {
             // Fills the last four-byte tail: index length-4 gets the low byte of the plain sum and
             // length-3 the XOR of bytes 1..length-5, leaving CR LF in the last two slots. The
@@ -488,14 +488,14 @@ namespace CyviNia
             int i = 0;
             int length = ByteSend.Length;
 
-            int sum = 0; byte SUM = 0;
+            int sum = 0; byte Xor = 0;
             for (i = 1; i < length - 4; i++)
             {
                 sum += ByteSend[i];
-                SUM = (byte)(SUM ^ ByteSend[i]);
+                Xor = (byte)(Xor ^ ByteSend[i]);
             }
             ByteSend[length - 4] = Convert.ToByte(sum & 0xFF);
-            ByteSend[length - 3] = Convert.ToByte(SUM);
+            ByteSend[length - 3] = Xor;
             return ByteSend;           
         }
 
@@ -640,7 +640,7 @@ namespace CyviNia
                             byte forth8bit = (byte)(Convert.ToInt32(current) & 0xFF);
                             Total_Current_Frame[5] = third8bit;
                             Total_Current_Frame[6] = forth8bit;
-                            Total_Current_Frame = SendData(Total_Current_Frame);
+                            Total_Current_Frame = Fill_Check_Bytes(Total_Current_Frame);
                             Send_Data.Enqueue(Total_Current_Frame);
                             // Channels are enabled again only after the new set point is queued,
                             // once the request is above what the enabled channels can carry.
