@@ -44,7 +44,7 @@ namespace CyviNia
         private ConcurrentQueue<byte[]> Send_Data = new ConcurrentQueue<byte[]>();
         private List<byte> Rece_Data = new List<byte>(4096);
         private Double[] Current_Rom = new Double[3] { -1, -1, -1 };
-        private Double get_Current = -1;
+        private Double Output_Current = -1;
 
         public Laser_Drive_V1()
         {
@@ -59,7 +59,7 @@ namespace CyviNia
         /// <returns></returns>
         public Double Get_Current_Value()
         { if (!Com_State) { return -1; } 
-          return get_Current;
+          return Output_Current;
         }
 
 
@@ -305,7 +305,7 @@ namespace CyviNia
         {
             // Not guarded by Com_State, so it reports the last current decoded even after the link
             // drops.
-            if (get_Current > 0) { return true; }
+            if (Output_Current > 0) { return true; }
             return false;
         }
 
@@ -439,27 +439,27 @@ namespace CyviNia
                                 Temp[1] = (BinaryData[49] * 256 + BinaryData[50]) * 1.0f / 100.0f;
                                 Temp[2] = (BinaryData[51] * 256 + BinaryData[52]) * 1.0f / 100.0f;
                                 Temp[3] = (BinaryData[53] * 256 + BinaryData[54]) * 1.0f / 100.0f;
-                                // Byte 45 is the high byte and gives TT, byte 46 gives GG; each
-                                // temperature state keeps the masked bit itself, so a set flag
-                                // reads 1, 2, 4 or 8 rather than 1.
-                                int TT = (BinaryData[45] * 256 + BinaryData[46]) >> 8;
-                                int GG = (BinaryData[45] * 256 + BinaryData[46]) & 0xFF;
-                                Temp1_State[0] = GG & 0x01; Temp1_State[1] = TT & 0x01;
-                                Temp2_State[0] = GG & 0x02; Temp2_State[1] = TT & 0x02;
-                                Temp3_State[0] = GG & 0x04; Temp3_State[1] = TT & 0x04;
-                                Temp4_State[0] = GG & 0x08; Temp4_State[1] = TT & 0x08;
+                                // Byte 45 is the high byte and gives Low_Temp, byte 46 gives
+                                // Over_Temp; each temperature state keeps the masked bit itself, so
+                                // a set flag reads 1, 2, 4 or 8 rather than 1.
+                                int Low_Temp = (BinaryData[45] * 256 + BinaryData[46]) >> 8;
+                                int Over_Temp = (BinaryData[45] * 256 + BinaryData[46]) & 0xFF;
+                                Temp1_State[0] = Over_Temp & 0x01; Temp1_State[1] = Low_Temp & 0x01;
+                                Temp2_State[0] = Over_Temp & 0x02; Temp2_State[1] = Low_Temp & 0x02;
+                                Temp3_State[0] = Over_Temp & 0x04; Temp3_State[1] = Low_Temp & 0x04;
+                                Temp4_State[0] = Over_Temp & 0x08; Temp4_State[1] = Low_Temp & 0x08;
                                 // State values are the masked bits as they stand: 0x20, 0x40 or
                                 // 0x10 when set, 0 when clear.
                                 PD1_State[0] = (BinaryData[41] & 0x20); PD1_State[1] =( BinaryData[41] & 0x40); PD1_State[2] = (BinaryData[41] & 0x10);
                                 PD2_State[0] = (BinaryData[42] & 0x20); PD2_State[1] = (BinaryData[42] & 0x40); PD2_State[2] = (BinaryData[42] & 0x10);
                                 PD3_State[0] = (BinaryData[43] & 0x20); PD3_State[1] = (BinaryData[43] & 0x40); PD3_State[2] = (BinaryData[43] & 0x10);
                                 PD4_State[0] = (BinaryData[44] & 0x20); PD4_State[1] = (BinaryData[44] & 0x40); PD4_State[2] = (BinaryData[44] & 0x10);
-                                Double xxx1 = (BinaryData[12] * 256 + BinaryData[13]) * 1.0f / 100;
-                                Double xxx2 = (BinaryData[19] * 256 + BinaryData[20]) * 1.0f / 100;
-                                Double xxx3 = (BinaryData[26] * 256 + BinaryData[27]) * 1.0f / 100;
+                                Double Current_P1 = (BinaryData[12] * 256 + BinaryData[13]) * 1.0f / 100;
+                                Double Current_P2 = (BinaryData[19] * 256 + BinaryData[20]) * 1.0f / 100;
+                                Double Current_P3 = (BinaryData[26] * 256 + BinaryData[27]) * 1.0f / 100;
                                 // The output current reported is the sum of the three channel
                                 // currents, each in hundredths of an amp.
-                                get_Current = xxx1 + xxx2 + xxx3;
+                                Output_Current = Current_P1 + Current_P2 + Current_P3;
                                 break;
                             }
                         case 0x40:
