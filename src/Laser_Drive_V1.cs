@@ -101,11 +101,11 @@ namespace CyviNia
          // The string value is scaled to hundredths of an amp; a negative value sends nothing.
          current = Convert.ToDouble(b) * 100;
          if (current < 0) { return; }
-            byte third8bit = (byte)(Convert.ToInt32(current) >> 8);
-            byte forth8bit = (byte)(Convert.ToInt32(current) & 0xFF);
+            byte High_Byte = (byte)(Convert.ToInt32(current) >> 8);
+            byte Low_Byte = (byte)(Convert.ToInt32(current) & 0xFF);
             Channel_Current_Frame[5] = a;
-            Channel_Current_Frame[6] =third8bit;
-            Channel_Current_Frame[7] = forth8bit;
+            Channel_Current_Frame[6] =High_Byte;
+            Channel_Current_Frame[7] = Low_Byte;
             Channel_Current_Frame = Fill_Check_Bytes(Channel_Current_Frame);
             Send_Data.Enqueue(Channel_Current_Frame);
         }
@@ -636,10 +636,10 @@ namespace CyviNia
                             // The total is sent in hundredths of an amp, rounded, as two big-endian
                             // bytes; 3.25 A becomes 325, giving bytes 0x01 0x45.
                             Double current = Set_Current_A * 100;
-                            byte third8bit = (byte)(Convert.ToInt32(current) >> 8);
-                            byte forth8bit = (byte)(Convert.ToInt32(current) & 0xFF);
-                            Total_Current_Frame[5] = third8bit;
-                            Total_Current_Frame[6] = forth8bit;
+                            byte High_Byte = (byte)(Convert.ToInt32(current) >> 8);
+                            byte Low_Byte = (byte)(Convert.ToInt32(current) & 0xFF);
+                            Total_Current_Frame[5] = High_Byte;
+                            Total_Current_Frame[6] = Low_Byte;
                             Total_Current_Frame = Fill_Check_Bytes(Total_Current_Frame);
                             Send_Data.Enqueue(Total_Current_Frame);
                             // Channels are enabled again only after the new set point is queued,
